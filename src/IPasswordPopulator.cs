@@ -1,0 +1,7 @@
+namespace ZalriLio.SqlPrompt.TabHistory
+{
+    public interface IPasswordPopulator
+    {
+        void PopulatePassword(ZalrilioUIConnectionInfo connectionInfo);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalriLio.SqlPrompt.TabHistory
+{
+    public interface IDocumentContentsRetriever
+    {
+        string GetContents(long documentId);
+    }
+}

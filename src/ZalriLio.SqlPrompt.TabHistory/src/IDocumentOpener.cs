@@ -1,0 +1,7 @@
+namespace ZalriLio.SqlPrompt.TabHistory
+{
+    public interface IDocumentOpener
+    {
+        void OpenDocumentDisconnected(DocumentSnapshot document);
+    }
+}
