@@ -8,6 +8,12 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
     {
         private readonly FakeShell _shell = new FakeShell();
         private readonly FakeReaderWriter _readerWriter = new FakeReaderWriter();
+        private readonly UIConnectionInfoUtils _utils;
+
+        public ConnectionTests()
+        {
+            _utils = new UIConnectionInfoUtils(_readerWriter, new DoNothingPasswordPopulator());
+        }
 
         private static ZalrilioUIConnectionGroupInfo Group(params ZalrilioUIConnectionInfo[] connections)
         {
@@ -39,13 +45,12 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
         [Fact]
         public void FromConnectionStringFallsBackToItsOwnReader()
         {
-            var utils = new UIConnectionInfoUtils(_readerWriter, new DoNothingPasswordPopulator());
-            var connectionString = utils.ToConnectionString(Group(Server("a", 1, "sa"), Server("b")));
+            var connectionString = _utils.ToConnectionString(Group(Server("a", 1, "sa"), Server("b")));
             _readerWriter.Throws = true;
 
-            var group = utils.FromConnectionString(connectionString);
+            var group = _utils.FromConnectionString(connectionString);
 
-            Assert.Null(utils.FromConnectionString(""));
+            Assert.Null(_utils.FromConnectionString(""));
             Assert.Equal(new[] { "a", "b" }, group.Select(connectionInfo => Path.GetFileName(connectionInfo.ServerName)));
             Assert.Equal((1, "sa"), (group[0].AuthenticationType, group[0].UserName));
             Assert.Equal(("Connect_Timeout", "15"), group[1].AdvancedOptions.Single());
@@ -54,14 +59,13 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
         private (TabConnectionHelper, DocumentStore) NewHelper()
         {
             var store = NewStore();
-            return (new TabConnectionHelper(store, _shell, new UIConnectionInfoUtils(_readerWriter, new DoNothingPasswordPopulator()), _shell), store);
+            return (new TabConnectionHelper(store, _shell, _utils, _shell), store);
         }
 
         private long DocumentConnectedTo(DocumentStore store, params ZalrilioUIConnectionInfo[] connections)
         {
             var documentId = store.CreateDocument("Query.sql", "", false, "SELECT 1");
-            var utils = new UIConnectionInfoUtils(_readerWriter, new DoNothingPasswordPopulator());
-            store.SaveDocumentVersion(documentId, SaveReason.QueryExecuted, "SELECT 1", utils.ToConnectionString(Group(connections)));
+            store.SaveDocumentVersion(documentId, SaveReason.QueryExecuted, "SELECT 1", _utils.ToConnectionString(Group(connections)));
             return documentId;
         }
 

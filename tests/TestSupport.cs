@@ -20,7 +20,7 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
     {
         protected readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         protected readonly string InstanceId = Guid.NewGuid().ToString();
-        private readonly List<IDisposable> _opened = new List<IDisposable>();
+        private readonly List<Action> _disposers = new List<Action>();
 
         protected string DatabasePath => Path.Combine(Folder, "history.db");
 
@@ -28,8 +28,8 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
         {
             var instanceManager = new InstanceManager(InstanceId);
             var store = new DocumentStore(instanceManager, DatabasePath, instanceId ?? InstanceId);
-            _opened.Add(instanceManager);
-            _opened.Add(new ActionOnDispose(store.Dispose));
+            _disposers.Add(instanceManager.Dispose);
+            _disposers.Add(store.Dispose);
             return store;
         }
 
@@ -48,23 +48,8 @@ namespace ZalriLio.SqlPrompt.TabHistory.Tests
 
         public void Dispose()
         {
-            _opened.ForEach(opened => opened.Dispose());
+            _disposers.ForEach(dispose => dispose());
             Directory.Delete(Folder, true);
-        }
-
-        private sealed class ActionOnDispose : IDisposable
-        {
-            private readonly Action _action;
-
-            public ActionOnDispose(Action action)
-            {
-                _action = action;
-            }
-
-            public void Dispose()
-            {
-                _action();
-            }
         }
     }
 
