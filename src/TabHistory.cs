@@ -93,7 +93,7 @@ namespace ZalriLio.SqlPrompt.TabHistory
 
 	public class DocumentStore : IDocumentStore, IDocumentContentsRetriever
 	{
-		private const string c_SConnectionStringTemplate = "Data Source={0};Version=3;New=False;Compress=True;";
+		private const string c_ConnectionStringTemplate = "Data Source={0};Version=3;New=False;Compress=True;";
 
 		private static readonly ILog s_Logger = LogService.GetLogger(typeof(DocumentStore));
 
@@ -105,7 +105,7 @@ namespace ZalriLio.SqlPrompt.TabHistory
 		{
 			_instanceManager = instanceManager;
 			_instanceId = instanceId;
-			var dataSourceString = string.Format(c_SConnectionStringTemplate, databasePath);
+			var dataSourceString = string.Format(c_ConnectionStringTemplate, databasePath);
 			_databaseConnection = new SQLiteConnectionWrapper(dataSourceString) {DefaultTimeout = 60};
 			_databaseConnection.Open();
 
@@ -129,13 +129,13 @@ namespace ZalriLio.SqlPrompt.TabHistory
 
 			// Check whether the Document table exists
 			command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='Document';";
-			var isDatabaseNew = (long)command.ExecuteScalar() == 1;
+			var documentTableExists = (long)command.ExecuteScalar() == 1;
 
 			// Check whether the database version table exists
 			command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='DatabaseVersion';";
 			var versionTableExists = (long)command.ExecuteScalar() == 1;
 
-			if (!isDatabaseNew)
+			if (!documentTableExists)
 				return 0;
 
 			if (!versionTableExists)
@@ -524,7 +524,7 @@ WHERE ((d.OpenState = 1
 			if (!string.IsNullOrEmpty(toFind))
 			{
 				queryBuilder.Append(" AND (dv.contents LIKE @ToFind ESCAPE '\\' OR d.Name LIKE @ToFind ESCAPE '\\')");
-				parameters.Add(new SQLiteParameterWrapper("@ToFind", "%" + SanetizeStringForLIKE(toFind) + "%"));
+				parameters.Add(new SQLiteParameterWrapper("@ToFind", "%" + SanitizeStringForLike(toFind) + "%"));
 			}
 
 			queryBuilder.Append(" ORDER BY OpenState = 1 DESC, CASE OpenState WHEN 1 THEN DateSaved ELSE LastClosed END DESC");
@@ -533,7 +533,7 @@ WHERE ((d.OpenState = 1
 			return QueryGetDocumentSnapshots(query, parameters.ToArray());
 		}
 
-		private object SanetizeStringForLIKE(string toFind)
+		private string SanitizeStringForLike(string toFind)
 		{
 			return toFind.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 		}
@@ -814,7 +814,7 @@ WHERE ((d.OpenState = 1
 	{
 		private readonly string _commandLineArgs;
 
-		private HashSet<string> _keyValuePairs = new HashSet<string>(new []{ "s", "d", "u", "log", "p" }, StringComparer.InvariantCultureIgnoreCase);
+		private HashSet<string> _keysWithValues = new HashSet<string>(new []{ "s", "d", "u", "log", "p" }, StringComparer.InvariantCultureIgnoreCase);
 
 		public SsmsCommandLineParser(string commandLine)
 		{
@@ -846,7 +846,7 @@ WHERE ((d.OpenState = 1
 					// This is a key, check whether it's a key-value pair
 					var key = arg.Substring(1);
 
-					if (_keyValuePairs.Contains(key))
+					if (_keysWithValues.Contains(key))
 					{
 						i++; // Skip the value for this key
 						continue;

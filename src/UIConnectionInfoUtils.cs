@@ -99,14 +99,14 @@ namespace ZalriLio.SqlPrompt.TabHistory
             }
 
             using (var stringWriter = new StringWriter())
-            using (var reader = XmlWriter.Create(stringWriter))
+            using (var writer = XmlWriter.Create(stringWriter))
             {
-                reader.WriteStartElement("UIConnectionGroupInfo");
-                reader.WriteAttributeString("Name", connectionGroupInfo.Name);
+                writer.WriteStartElement("UIConnectionGroupInfo");
+                writer.WriteAttributeString("Name", connectionGroupInfo.Name);
                 foreach (var connectionInfo in connectionGroupInfo)
-                    WriteConnectionString(connectionInfo, reader);
-                reader.WriteEndElement();
-                reader.Close();
+                    WriteConnectionString(connectionInfo, writer);
+                writer.WriteEndElement();
+                writer.Close();
 
                 return stringWriter.ToString();
             }
