@@ -349,9 +349,8 @@ VALUES (@DocumentId,
 
 		public IEnumerable<DocumentSnapshot> GetDocumentsToOpen()
 		{
-			{
-				var instanceIsRunningCache = new Dictionary<string, bool>();
-				var documents = QueryGetDocumentSnapshots($@"
+			var instanceIsRunningCache = new Dictionary<string, bool>();
+			var documents = QueryGetDocumentSnapshots($@"
 SELECT d.DocumentId,
        d.Name,
        d.Path,
@@ -368,22 +367,21 @@ WHERE (d.OpenState = 1
        AND dv.Contents != ''
        AND dv.Contents != '{DocumentSnapshot.LargeDocumentContents}'");
 
-				foreach (var document in documents)
+			foreach (var document in documents)
+			{
+				if (document.ActiveInstance == null)
 				{
-					if (document.ActiveInstance == null)
-					{
-						yield return document;
-						continue;
-					}
-
-					if (!instanceIsRunningCache.ContainsKey(document.ActiveInstance))
-					{
-						instanceIsRunningCache[document.ActiveInstance] = _instanceManager.IsInstanceRunning(document.ActiveInstance);
-					}
-
-					if (instanceIsRunningCache[document.ActiveInstance]) continue;
 					yield return document;
+					continue;
 				}
+
+				if (!instanceIsRunningCache.ContainsKey(document.ActiveInstance))
+				{
+					instanceIsRunningCache[document.ActiveInstance] = _instanceManager.IsInstanceRunning(document.ActiveInstance);
+				}
+
+				if (instanceIsRunningCache[document.ActiveInstance]) continue;
+				yield return document;
 			}
 		}
 
@@ -529,8 +527,7 @@ WHERE ((d.OpenState = 1
 
 			queryBuilder.Append(" ORDER BY OpenState = 1 DESC, CASE OpenState WHEN 1 THEN DateSaved ELSE LastClosed END DESC");
 
-			var query = queryBuilder.ToString();
-			return QueryGetDocumentSnapshots(query, parameters.ToArray());
+			return QueryGetDocumentSnapshots(queryBuilder.ToString(), parameters.ToArray());
 		}
 
 		private string SanitizeStringForLike(string toFind)
@@ -544,8 +541,7 @@ WHERE ((d.OpenState = 1
 			{
 				command.CommandText = @"SELECT Contents FROM DocumentVersion WHERE DocumentId = @DocumentId";
 				command.Parameters.Add("@DocumentId", DbType.Int64).Value = documentId;
-				var contents = (string) command.ExecuteScalar();
-				return contents;
+				return (string)command.ExecuteScalar();
 			}
 		}
 
@@ -555,8 +551,7 @@ WHERE ((d.OpenState = 1
 			{
 				command.CommandText = @"SELECT ConnectionInfo FROM DocumentVersion WHERE documentId = @DocumentId";
 				command.Parameters.Add("@DocumentId", DbType.Int64).Value = documentId;
-				var connectionInfo = command.ExecuteScalar() as string;
-				return connectionInfo;
+				return command.ExecuteScalar() as string;
 			}
 		}
 	}
